@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
@@ -162,8 +161,7 @@ namespace Tests
             byte[] buf = new byte[nCount];
             for (int nDone = 0, nRead; nDone < nCount; nDone += nRead)
             {
-                try { nRead = m_Stream.Read(buf, nDone, nCount - nDone); }
-                catch (IOException) { return null; }
+                nRead = m_Stream.Read(buf, nDone, nCount - nDone);
                 if (nRead == 0) return null;
             }
             return buf;
