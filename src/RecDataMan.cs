@@ -599,11 +599,11 @@ namespace DllRecDataMan
                                     Monitor.Enter(m_QueueDeletedThreadID, ref bCheck);
                                     if (m_QueueDeletedThreadID.Count > 0)
                                     {
-                                        m_MediaThreadDictionary.Add(mediaReq.m_nMediaID, m_QueueDeletedThreadID.Dequeue());
+                                        lock (m_MediaThreadDictionary) m_MediaThreadDictionary.Add(mediaReq.m_nMediaID, m_QueueDeletedThreadID.Dequeue());
                                     }
                                     else
                                     {
-                                        m_MediaThreadDictionary.Add(mediaReq.m_nMediaID, lastThreadID);
+                                        lock (m_MediaThreadDictionary) m_MediaThreadDictionary.Add(mediaReq.m_nMediaID, lastThreadID);
                                         lastThreadID = (++lastThreadID) % MAX_SEND_THREAD;
                                     }
                                 }
@@ -619,7 +619,7 @@ namespace DllRecDataMan
                             {
                                 Int32 threadId = 0;
                                 m_MediaThreadDictionary.TryGetValue(mediaReq.m_nMediaID, out threadId);
-                                m_MediaThreadDictionary.Remove(mediaReq.m_nMediaID);
+                                lock (m_MediaThreadDictionary) m_MediaThreadDictionary.Remove(mediaReq.m_nMediaID);
                                 bool bCheck = false;
                                 try
                                 {
@@ -786,7 +786,9 @@ namespace DllRecDataMan
                     if (mediaObj != null)
                     {
                         Int32 threadID = 0;
-                        if (m_MediaThreadDictionary.TryGetValue(mediaObj.m_nMediaID, out threadID) == true)
+                        bool bFound;
+                        lock (m_MediaThreadDictionary) bFound = m_MediaThreadDictionary.TryGetValue(mediaObj.m_nMediaID, out threadID);
+                        if (bFound == true)
                         {
                             bCheck = false;
 
@@ -989,6 +991,7 @@ namespace DllRecDataMan
                 return mediaSession.Send(buf);
             }
 
+            bConnected = false;
             return -1;
         }
 

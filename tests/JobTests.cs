@@ -181,11 +181,16 @@ namespace Tests
         }
 
         [Fact]
-        public void Job13_BackupMediaGoesToTheEsbSession()
+        public void Job13_BackupMediaGoesToTheEsbSessionAndFailsWithoutOne()
         {
             Assert.Equal(1, RecordMan.GetInstance().D_Send_Backup(ObjectConvert.GetSendData(new MediaObj { m_nMediaID = 13 }), 0));
             Assert.Equal(13u, m_Service.Esb.ReadUntil<MediaObj>(m => true).m_nMediaID);
             Assert.Equal(0, RecordMan.GetInstance().D_Send_Backup(ObjectConvert.GetSendData(new RequestObj()), 0));
+            m_Service.Esb.Dispose();
+            System.Threading.Thread.Sleep(500);
+            Task<int> retry = Task.Run(() => RecordMan.GetInstance().D_Send_Backup(ObjectConvert.GetSendData(new MediaObj()), 1));
+            Assert.True(retry.Wait(5000));
+            Assert.Equal(0, retry.Result);
         }
 
         [Fact]
