@@ -1,13 +1,8 @@
 using System;
 using System.Net.Sockets;
 using NetServerLib;
-using NetServerLib.Control;
 using NetServerLib.Define;
-using NetServerLib.Session;
-using NetServerLib.Manager;
-using NetServerLib.ObjectConvert;
 using CommonLib.Control;
-using System.Windows.Forms;
 
 namespace DllRecDataMan
 {

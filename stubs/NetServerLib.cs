@@ -394,9 +394,3 @@ namespace NetServerLib.Define
         public const int DEBUG_LEVEL_5 = 5;
     }
 }
-
-// MediaSession.cs imports the four namespaces below and calls no type of them.
-namespace NetServerLib.Control { internal static class ImportedByMediaSession { } }
-namespace NetServerLib.Session { internal static class ImportedByMediaSession { } }
-namespace NetServerLib.Manager { internal static class ImportedByMediaSession { } }
-namespace NetServerLib.ObjectConvert { internal static class ImportedByMediaSession { } }
