@@ -71,7 +71,7 @@ namespace DllRecDataMan
                 if (reqMdType == null || reqMdType.MediaSessType == ObjectConvert.MEDIA_SESSION_TYPE.NONE)
                 {
                     // A NONE reply throws rather than leaving the session without a type.
-                    throw new MediaTypeException(String.Format("MediaSessType is None. Please set another value."));
+                    throw new MediaTypeException("MediaSessType is None. Please set another value.");
                 }
                 m_sessType = reqMdType.MediaSessType;
                 NVRUtil.OutputDebugString(DebugLevel.DEBUG_LEVEL_5, this, String.Format("---------------- OnReceived MediaSession Type : [{0}]", m_sessType));
@@ -113,7 +113,7 @@ namespace DllRecDataMan
 
         public override void OnBlockSendBuffer()
         {
-            NVRUtil.OutputDebugString(DebugLevel.DEBUG_LEVEL_5, this, String.Format("==================== OnBlockSendBuffer()"));
+            NVRUtil.OutputDebugString(DebugLevel.DEBUG_LEVEL_5, this, "==================== OnBlockSendBuffer()");
         }
         #endregion
     }

@@ -447,7 +447,7 @@ namespace DllRecDataMan
                 try
                 {
                     Monitor.Enter(m_LockSend_Playback, ref bCheck);
-                    m_nQueSendIndex_Playback = (UInt32)(1 - m_nQueSendIndex_Playback);
+                    m_nQueSendIndex_Playback = 1 - m_nQueSendIndex_Playback;
                 }
                 finally
                 {
@@ -541,7 +541,7 @@ namespace DllRecDataMan
                 {
                     RequestObj reqObj = (RequestObj)baseObj;
 
-                    if ((REQ_TYPE)reqObj.m_nCommand == REQ_TYPE.TICK_SYNC)
+                    if (reqObj.m_nCommand == REQ_TYPE.TICK_SYNC)
                     {
                         NVRUtil.OutputDebugString((int)DEBUG_FLAG_LEVEL.RECV_PACKET,
                             this, String.Format("[RECV] CMD[{0}/{1}] SEQ[{2}], RES[{3}]",
