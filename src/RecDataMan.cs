@@ -487,7 +487,7 @@ namespace DllRecDataMan
                 RequestObj reqObj = baseObj as RequestObj;
                 if (reqObj.m_nCommand == REQ_TYPE.LOGIN)
                 {
-                    m_SessCenter.DeleteSessionAllWithoutCentainSessionID(nSessID);
+                    m_SessCenter.DeleteSessionAllWithoutCertainSessionID(nSessID);
 
                     User secUser = new User();
                     secUser.m_strPassword = "";
@@ -929,7 +929,7 @@ namespace DllRecDataMan
                     Monitor.Enter(m_LockSend_Backup, ref bCheck);
                     bool bConnected = true;
                     // Retry 조건 :
-                    //  1. Retry 설 되어 있는 경우
+                    //  1. Retry 설정되어 있는 경우
                     //  2. 실제 Send가 실패했을 경우 or Connect가 끊겼을 경우
                     Int32 iResult = 0;
                     do

@@ -91,7 +91,7 @@ namespace DllRecDataMan
         /// <summary>
         /// Only control sessions are affected; media sessions stay open whatever their ID.
         /// </summary>
-        public void DeleteSessionAllWithoutCentainSessionID(uint nSessID)
+        public void DeleteSessionAllWithoutCertainSessionID(uint nSessID)
         {
             List<BaseSession> sessList = m_ServerMan.GetSessionListWithType(typeof(ControlSession));
 
